@@ -43,7 +43,7 @@ internal static class Entry
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
                 {
                     if (stream == null) return null;
-                    using (var old = new MemoryStream()) { stream.CopyTo(old); return Assembly.Load(old.ToArray()); }
+                    using (var buffer = new MemoryStream()) { stream.CopyTo(buffer); return Assembly.Load(buffer.ToArray()); }
                 }
             };
             Run();
