@@ -83,7 +83,7 @@ internal class GameWindow : Form
         Text = "GW IDLE fan game — Officiel";
         Width = 1360; Height = 900; MinimumSize = new Size(900, 650);
         StartPosition = FormStartPosition.CenterScreen;
-        Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         BackColor = Color.FromArgb(15, 22, 27);
         var top = new Panel { Dock = DockStyle.Top, Height = 42, BackColor = Color.FromArgb(23, 32, 38) };
         status.Dock = DockStyle.Fill; status.Text = "Connexion au jeu officiel…"; status.ForeColor = Color.FromArgb(225, 210, 160); status.TextAlign = ContentAlignment.MiddleLeft; status.Padding = new Padding(14, 0, 0, 0);
