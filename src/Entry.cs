@@ -52,7 +52,7 @@ internal static class Entry
     }
     /// <summary>
     /// NoInlining keeps Run, and the WebView2 types reached through GameWindow, from being compiled
-    /// into Main. Those assemblies must be resolved only after the AssemblyResolve handler below is
+    /// into Main. Those assemblies must be resolved only after the AssemblyResolve handler in Main is
     /// attached.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
